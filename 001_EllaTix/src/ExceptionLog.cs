@@ -20,6 +20,8 @@ namespace EllaTix
 
         #region Static Functions
 
+        public ExceptionLog() : this(null) { }
+
         public ExceptionLog(Exception ex)
         {
             // A null exception leaves empty strings and DateTime.MinValue as the date.

@@ -296,7 +296,7 @@ namespace EllaTix
 			if(obj.PrimaryKeyType == BaseDBObject.ePKType.Long)
 				cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyValue));
 			if(obj.PrimaryKeyType == BaseDBObject.ePKType.Guid)
-				cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyGuidValue));
+				cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyGuidValue.ToString()));
 
 			cmd.CommandText = sbColumns.ToString();
 			return cmd;
@@ -344,8 +344,10 @@ namespace EllaTix
 			string sql = string.Format("DELETE FROM {0} WHERE {1} = @{1}",
 				obj.TableName, 
 				obj.PrimaryKeyName);
-			// Always binds PrimaryKeyValue, whatever the key type.
-			cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyValue));
+			if(obj.PrimaryKeyType == BaseDBObject.ePKType.Long)
+				cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyValue));
+			if(obj.PrimaryKeyType == BaseDBObject.ePKType.Guid)
+				cmd.Parameters.Add(GetParameter("@" + obj.PrimaryKeyName, obj.PrimaryKeyGuidValue.ToString()));
             
 			cmd.CommandText = sql;
 			return cmd;
@@ -393,6 +395,7 @@ namespace EllaTix
 		{
 			string sql = obj.StoredProcedureBody(DBMS.SQLite);
 			IDbCommand cmd = GetDBCommand(sql);
+			cmd.CommandTimeout = obj.CommandTimeout;
 			foreach (PropertyInfo prop in obj.GetType().GetProperties())
 			{
         

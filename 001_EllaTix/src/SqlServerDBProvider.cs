@@ -409,6 +409,7 @@ namespace EllaTix
 		{
 			IDbCommand cmd = GetDBCommand("dbo." + obj.ProcedureName);
 			cmd.CommandType = CommandType.StoredProcedure;
+			cmd.CommandTimeout = obj.CommandTimeout;
 
 			foreach (PropertyInfo prop in obj.GetType().GetProperties())
 			{

@@ -149,6 +149,7 @@ namespace SAPI_Server
                 catch { }
 
             port = null;
+            usbProConnected = false;
         }
         public static byte[] SendMessageToUSB(byte[] message)
         {
