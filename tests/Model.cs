@@ -117,3 +117,17 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    [DBMethod("ImportItems", ForceRecompile = true)]
+    [DBMethodBody(DBMS.SqlServer, "INSERT INTO dbo.Item (Name, OwnerID) SELECT Name, @OwnerID FROM @Rows")]
+    [DBMethodBody(DBMS.SqlAzure, "INSERT INTO dbo.Item (Name) SELECT Name FROM @Rows")]
+    public class ImportItems : BaseDBMethod
+    {
+        [DBMethodParam("OwnerID")]
+        public long OwnerID { get; set; } = long.MinValue;
+        [DBMethodParam("Rows", ParameterTableType = "ItemRows")]
+        public System.Data.DataTable Rows { get; set; }
+    }
+}
