@@ -23,6 +23,7 @@ namespace Tests
             socat = Process.Start(new ProcessStartInfo("socat", string.Format("PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:mono {0} {1}\"", stub, gatewayID)) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists("/dev/ttyUSB0"); i++)
                 Thread.Sleep(100);
+            Thread.Sleep(1500); // the stand-in's Mono start, so that it answers the first probe in time
         }
 
         void Connect()
