@@ -34,12 +34,12 @@ class GatewayStub
         output.Flush();
     }
 
-    static byte[] Join(byte first, byte[] rest, int start, int count)
+    static byte[] Acknowledge(byte[] received)
     {
-        byte[] joined = new byte[count + 1];
-        joined[0] = first;
-        Array.Copy(rest, start, joined, 1, count);
-        return joined;
+        byte[] ack = new byte[received.Length + 1];
+        ack[0] = Ack;
+        Array.Copy(received, 0, ack, 1, received.Length);
+        return ack;
     }
 
     static void Main(string[] args)
@@ -83,7 +83,7 @@ class GatewayStub
                 case 0x22:
                     if (data.Length >= 5)
                         sensors.Add(BitConverter.ToUInt32(data, 1));
-                    Reply(output, Join(Ack, data, 0, data.Length));
+                    Reply(output, Acknowledge(data));
                     break;
                 case 0x24:
                     // One registered sensor a poll, taken in turn by the counter, sends the counter.
@@ -98,10 +98,10 @@ class GatewayStub
                 case 0x74:
                     if (data.Length >= 6 && data[5] == 22)
                         sensors.Clear();
-                    Reply(output, Join(Ack, data, 0, data.Length));
+                    Reply(output, Acknowledge(data));
                     break;
                 default:
-                    Reply(output, Join(Ack, data, 0, data.Length));
+                    Reply(output, Acknowledge(data));
                     break;
             }
         }

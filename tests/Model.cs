@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -100,6 +101,17 @@ namespace Tests
         public int Quantity { get; set; }
     }
 
+    [DBMethod("ImportItems", ForceRecompile = true)]
+    [DBMethodBody(DBMS.SqlServer, "INSERT INTO dbo.Item (Name, OwnerID) SELECT Name, @OwnerID FROM @Rows")]
+    [DBMethodBody(DBMS.SqlAzure, "INSERT INTO dbo.Item (Name) SELECT Name FROM @Rows")]
+    public class ImportItems : BaseDBMethod
+    {
+        [DBMethodParam("OwnerID")]
+        public long OwnerID { get; set; } = long.MinValue;
+        [DBMethodParam("Rows", ParameterTableType = "ItemRows")]
+        public DataTable Rows { get; set; }
+    }
+
     public static class Scripts
     {
         /// <summary>Runs a schema script as its callers do, splitting it on GO lines.</summary>
@@ -115,19 +127,5 @@ namespace Tests
             Database.Provider = null;
             Database.Provider.ConnectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
         }
-    }
-}
-
-namespace Tests
-{
-    [DBMethod("ImportItems", ForceRecompile = true)]
-    [DBMethodBody(DBMS.SqlServer, "INSERT INTO dbo.Item (Name, OwnerID) SELECT Name, @OwnerID FROM @Rows")]
-    [DBMethodBody(DBMS.SqlAzure, "INSERT INTO dbo.Item (Name) SELECT Name FROM @Rows")]
-    public class ImportItems : BaseDBMethod
-    {
-        [DBMethodParam("OwnerID")]
-        public long OwnerID { get; set; } = long.MinValue;
-        [DBMethodParam("Rows", ParameterTableType = "ItemRows")]
-        public System.Data.DataTable Rows { get; set; }
     }
 }
