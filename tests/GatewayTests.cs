@@ -17,10 +17,12 @@ namespace Tests
         const uint ID = 305419896;
         Process socat;
 
-        void StartGateway(uint gatewayID)
+        static readonly string Stub = "mono " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GatewayStub.exe");
+
+        /// <summary>Serves the device program on /dev/ttyUSB0.</summary>
+        void StartGateway(string device)
         {
-            string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GatewayStub.exe");
-            socat = Process.Start(new ProcessStartInfo("socat", string.Format("PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:mono {0} {1}\"", stub, gatewayID)) { UseShellExecute = false });
+            socat = Process.Start(new ProcessStartInfo("socat", string.Format("PTY,link=/dev/ttyUSB0,raw,echo=0 \"EXEC:{0}\"", device)) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists("/dev/ttyUSB0"); i++)
                 Thread.Sleep(100);
             Thread.Sleep(1500); // the stand-in's Mono start, so that it answers the first probe in time
@@ -28,7 +30,7 @@ namespace Tests
 
         void Connect()
         {
-            StartGateway(ID);
+            StartGateway(Stub + " " + ID);
             UsbCommunication.USBConnect();
             Assert.True(UsbCommunication.usbProConnected);
         }
@@ -109,10 +111,12 @@ namespace Tests
             Assert.False(UsbCommunication.usbProConnected);
         }
 
-        [Fact]
-        public void AGatewayWithoutAnIDIsDropped()
+        [Theory]
+        [InlineData("{0} 0")] // the stand-in with no gateway ID
+        [InlineData("cat")] // a device that echoes each command, so the active command gets no active reply
+        public void AGatewayWithoutAnIDOrActiveReplyIsDropped(string device)
         {
-            StartGateway(0);
+            StartGateway(string.Format(device, Stub));
             UsbCommunication.USBConnect();
             Assert.False(UsbCommunication.usbProConnected);
             Assert.Null(UsbCommunication.port);

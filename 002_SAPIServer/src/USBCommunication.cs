@@ -36,9 +36,9 @@ namespace SAPI_Server
                     }
 
                     byte[] ActiveResponse = GoActive();
-                    // The reply is only checked when it is long enough and has the expected type
-                    // byte at index 3. Any other shape still falls through and marks the link
-                    // connected.
+                    // The reply must be long enough and have the expected type byte at index 3.
+                    // Any other shape, or no reply, closes the port without setting
+                    // usbProConnected.
                     if (ActiveResponse!=null && ActiveResponse.Length>12 && ActiveResponse[3]==0x23)
                     {
                         // Byte 12 must be 1 for activation to count. Anything else closes the port
@@ -51,6 +51,11 @@ namespace SAPI_Server
 
                         // The device count is read from bytes 8 and 9 in host byte order.
                         GlobalParameters.DeviceCount = BitConverter.ToUInt16(ActiveResponse, 8);
+                    }
+                    else
+                    {
+                        ClosePort();
+                        return;
                     }
                     usbProConnected = true;
                     if(GlobalParameters.ErrorDisplayLevel >=1)
