@@ -20,7 +20,7 @@ namespace Tests
         public string Name { get; set; } = string.Empty;
     }
 
-    [DBClass("Item")]
+    [DBClass("Item"), Serializable]
     public class Item : BaseDBObject
     {
         [DBProp("ItemID", IsPrimaryKey = true)]
@@ -51,6 +51,22 @@ namespace Tests
     {
         [DBProp("Note", MaxLength = 100)]
         public string Note { get; set; } = string.Empty;
+    }
+
+    /// <summary>Two foreign keys to one table, and text and bytes of no set length.</summary>
+    [DBClass("Transfer")]
+    public class Transfer : BaseDBObject
+    {
+        [DBProp("TransferID", IsPrimaryKey = true)]
+        public long TransferID { get; set; } = long.MinValue;
+        [DBProp("FromOwnerID"), DBForeignKey(ReferenceTableName = "Owner", ReferenceColumnName = "OwnerID")]
+        public long FromOwnerID { get; set; } = long.MinValue;
+        [DBProp("ToOwnerID"), DBForeignKey(ReferenceTableName = "Owner", ReferenceColumnName = "OwnerID")]
+        public long ToOwnerID { get; set; } = long.MinValue;
+        [DBProp("Memo", MaxLength = int.MaxValue)]
+        public string Memo { get; set; } = string.Empty;
+        [DBProp("Receipt")]
+        public byte[] Receipt { get; set; }
     }
 
     [DBClass("Tag")]

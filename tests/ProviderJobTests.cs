@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using EllaTix;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -55,6 +57,10 @@ namespace Tests
             Item loaded = BaseDBObject.Load<Item>(item.ItemID);
             Assert.Equal(new object[] { "longer tha", 3, made, true, 2.5, owner.OwnerID },
                 new object[] { loaded.Name, loaded.Quantity, loaded.Made, loaded.Active, loaded.Price, loaded.OwnerID });
+            MemoryStream stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, loaded);
+            stream.Position = 0;
+            Assert.Equal(loaded, new BinaryFormatter().Deserialize(stream));
 
             loaded.Quantity = 4;
             loaded.Active = false;
@@ -78,6 +84,8 @@ namespace Tests
             Item loaded = BaseDBObject.Load<Item>(item.ItemID);
             Assert.Equal(new object[] { string.Empty, int.MinValue, DateTime.MinValue, long.MinValue },
                 new object[] { loaded.Name, loaded.Quantity, loaded.Made, loaded.OwnerID });
+            Assert.Equal(new object[] { 5u, 6ul, 0u }, new object[] { Database.ExecuteScalar<uint>(Database.Provider.GetDBCommand("SELECT 5")),
+                Database.ExecuteScalar<ulong>(Database.Provider.GetDBCommand("SELECT 6")), Database.ExecuteScalar<uint>(Database.Provider.GetDBCommand("SELECT NULL")) });
         }
 
         [Fact]
@@ -169,6 +177,8 @@ namespace Tests
             tag.Save();
             Assert.NotEqual(Guid.Empty, tag.TagID);
             Assert.Equal("red", BaseDBObject.Load<Tag>(tag.TagID).Label);
+            Assert.Equal(tag, BaseDBObject.Load<Tag>(tag.TagID));
+            Assert.NotEqual(tag, new Tag { TagID = Guid.NewGuid() });
 
             tag.Label = "blue";
             tag.Save();
@@ -188,14 +198,29 @@ namespace Tests
 
         protected override void CreateTables()
         {
-            Scripts.Run("DROP TABLE IF EXISTS Item; DROP TABLE IF EXISTS Owner;");
+            Scripts.Run("DROP TABLE IF EXISTS Transfer; DROP TABLE IF EXISTS Item; DROP TABLE IF EXISTS Owner;");
             base.CreateTables();
         }
 
         protected override void CreateMethods()
         {
             foreach (Type method in new[] { typeof(ItemsOfOwner), typeof(CountItems), typeof(SetQuantity) })
+            {
                 new MySqlScript(new MySqlConnection(Database.Provider.ConnectionString), Database.Provider.CreateStoredProcedure(method)).Execute();
+                Assert.True(Database.Provider.ProcExists(method));
+            }
+        }
+
+        [Fact]
+        public void TwoKeysToOneTableAndColumnsOfNoSetLengthAreCreated()
+        {
+            Owner owner = NewOwner();
+            Scripts.Run(Database.Provider.CreateTable(typeof(Transfer)));
+            Scripts.Run(Database.Provider.AlterTable(typeof(Transfer)));
+            Transfer transfer = new Transfer { FromOwnerID = owner.OwnerID, ToOwnerID = owner.OwnerID, Memo = new string('m', 70000), Receipt = new byte[] { 1, 2, 3 } };
+            transfer.Save();
+            Transfer loaded = BaseDBObject.Load<Transfer>(transfer.TransferID);
+            Assert.Equal(new object[] { owner.OwnerID, 70000, new byte[] { 1, 2, 3 } }, new object[] { loaded.ToOwnerID, loaded.Memo.Length, loaded.Receipt });
         }
 
         [Fact]

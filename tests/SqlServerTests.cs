@@ -41,11 +41,11 @@ namespace Tests
 	[OwnerID] bigint NULL,
 
 	PRIMARY KEY ([ItemID]),
-	CONSTRAINT [FK_Item_Owner] FOREIGN KEY ([OwnerID]) REFERENCES [Owner] ([OwnerID])
+	CONSTRAINT [FK_Item_Owner_OwnerID] FOREIGN KEY ([OwnerID]) REFERENCES [Owner] ([OwnerID])
 );", Lines(Database.Provider.CreateTable(typeof(Item))));
             Assert.Equal(@"CREATE TABLE dbo.[Tag] (
 	[TagID] uniqueidentifier NOT NULL DEFAULT NEWSEQUENTIALID(),
-	[Label] VARCHAR(20) NULL DEFAULT none,
+	[Label] VARCHAR(20) NULL CONSTRAINT df_Tag_Label DEFAULT none,
 
 	PRIMARY KEY ([TagID])
 );", Lines(Database.Provider.CreateTable(typeof(Tag))));

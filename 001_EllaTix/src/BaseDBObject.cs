@@ -13,13 +13,14 @@ namespace EllaTix
     {
 
         #region private methods
+        [NonSerialized]
         PrimaryKeyInfo _PKInfo;
         private PrimaryKeyInfo PKInfo
         {
             get
             {
                 // Built once on first use by scanning the properties for the primary key
-                // attribute; the key value is then kept in sync through SetPrimaryKey.
+                // attribute; the key value is read from the key property on each use.
                 if (_PKInfo == null)
                 {
                     _PKInfo = new PrimaryKeyInfo(this);
@@ -273,21 +274,21 @@ namespace EllaTix
             if (o == null)
                 return false;
             else
-                return PrimaryKeyValue.Equals(o.PrimaryKeyValue) && PrimaryKeyName == o.PrimaryKeyName;
+                return (PrimaryKeyType == ePKType.Guid ? PrimaryKeyGuidValue.Equals(o.PrimaryKeyGuidValue) : PrimaryKeyValue.Equals(o.PrimaryKeyValue)) && PrimaryKeyName == o.PrimaryKeyName;
         }
 
         public override int GetHashCode()
         {
-            // Kept consistent with Equals by using the same column name and long key value.
-            return (PrimaryKeyName + PrimaryKeyValue.ToString()).GetHashCode();
+            // Kept consistent with Equals by using the same column name and key value.
+            return (PrimaryKeyName + (PrimaryKeyType == ePKType.Guid ? PrimaryKeyGuidValue.ToString() : PrimaryKeyValue.ToString())).GetHashCode();
         }
        
         class PrimaryKeyInfo
         {
             public BaseDBObject.ePKType Type { get; private set; }
             public string ColumnName { get; private set; }
-            public long Value { get; private set; }
-            public Guid GuidValue { get; private set; } 
+            public long Value { get { return (Type == ePKType.Long) ? Property.GetValue(BaseObj, null).ToLong() : 0; } }
+            public Guid GuidValue { get { return (Type == ePKType.Guid) ? Property.GetValue(BaseObj, null).ToGuid() : Guid.Empty; } }
             public PropertyInfo Property { get; private set; }
             public object BaseObj { get; private set;}
 
@@ -307,9 +308,6 @@ namespace EllaTix
                             Type = ePKType.Long;
                             ColumnName = dp.ColumnName;
                             Property = prop;
-                            // Reads the current property value, so an instance whose key was set
-                            // in its constructor starts with that key.
-                            Value = Property.GetValue(o, null).ToLong();
                             BaseObj = o;
                             return;
                         }
@@ -318,7 +316,6 @@ namespace EllaTix
                             Type = ePKType.Guid;
                             ColumnName = dp.ColumnName;
                             Property = prop;
-                            GuidValue = Property.GetValue(o, null).ToGuid();
                             BaseObj = o;
                             return;
                         }
@@ -330,15 +327,13 @@ namespace EllaTix
 
             public void SetPrimaryKey(long value)
             {
-                Value = value;
-                // Writes the key through to the object's property as well, so later loads and
+                // Writes the key to the object's property, which Value reads, so later loads and
                 // command building see the same value.
                 Property.SetValue(BaseObj, value, null);
             }
 
             public void SetPrimaryKey(Guid value)
             {
-                GuidValue = value;
                 Property.SetValue(BaseObj, value, null);
             }
         }

@@ -153,14 +153,11 @@ namespace EllaTix {
 					case "System.Int32":
 						return Int32.MinValue;
 					case "System.UInt32":
-						// The unsigned cases return signed sentinels. The boxed type therefore
-						// differs from objType, and the generic overload's unboxing cast would
-						// throw for uint and ulong.
-						return Int32.MinValue;
+						return UInt32.MinValue;
 					case "System.Int64":
 						return Int64.MinValue;
 					case "System.UInt64":
-						return Int64.MinValue;
+						return UInt64.MinValue;
 					case "System.Double":
 						return Double.MinValue;
 					case "System.Decimal":
@@ -180,9 +177,11 @@ namespace EllaTix {
 				case "System.String":
 					return value.ToStringSafe();
 				case "System.UInt32":
+					return Convert.ToUInt32(value);
 				case "System.Int32":
 					return value.ToInt();
 				case "System.UInt64":
+					return Convert.ToUInt64(value);
 				case "System.Int64":
 					return value.ToLong();
 				case "System.Double":
@@ -199,10 +198,9 @@ namespace EllaTix {
 					else
 						return TimeSpan.MinValue;
 				case "System.Boolean":
-				// SByte is read as a bool, matching the tinyint(1) that DBTypeName emits for
-				// Boolean.
-				case "System.SByte":
 					return value.ToBool();
+				case "System.SByte":
+					return Convert.ToSByte(value);
 			}
 			return value;
 		}
@@ -404,7 +402,7 @@ namespace EllaTix {
 
 			string stbSql = @"SELECT  ROUTINE_NAME, ROUTINE_TYPE, ROUTINE_CATALOG, ROUTINE_DEFINITION, CREATED, LAST_ALTERED 
                             FROM Information_Schema.ROUTINES 
-                            WHERE ROUTINE_CATALOG = ?RoutineCatalog 
+                            WHERE ROUTINE_SCHEMA = ?RoutineCatalog 
                             AND ROUTINE_NAME = ?RoutineName;";
 			IDbCommand cmd = GetDBCommand(stbSql);
 			cmd.Parameters.Add(GetParameter("?RoutineName", dbMethodAtt.ProdedureName));
@@ -463,7 +461,7 @@ namespace EllaTix {
 								dbProp.IsPrimaryKey ? " AUTO_INCREMENT" : "");
 					}
 					if (foreignKey != null) {
-						stbForeign.AppendFormat("\r\n\tCONSTRAINT `FK_{0}_{1}` FOREIGN KEY (`{2}`) REFERENCES `{1}` (`{3}`),",
+						stbForeign.AppendFormat("\r\n\tCONSTRAINT `FK_{0}_{1}_{2}` FOREIGN KEY (`{2}`) REFERENCES `{1}` (`{3}`),",
 							dbClass.TableName, foreignKey.ReferenceTableName, dbProp.ColumnName, foreignKey.ReferenceColumnName);
 
 					}
@@ -488,8 +486,10 @@ namespace EllaTix {
 			switch (propType.ToString()) {
 				case "System.String":
 					string strFormat = (dBPropAtt.International) ? "varchar({0}) character set utf8" : "varchar({0})";
+					if (dBPropAtt.MaxLength == int.MaxValue)
+						return (dBPropAtt.International) ? "longtext character set utf8" : "longtext";
 					if (dBPropAtt.MaxLength > 0)
-						return string.Format(strFormat, (dBPropAtt.MaxLength == int.MaxValue) ? 65535 : dBPropAtt.MaxLength);
+						return string.Format(strFormat, dBPropAtt.MaxLength);
 					else
 						return string.Format(strFormat,2000);
 				case "System.Int32":
@@ -516,7 +516,7 @@ namespace EllaTix {
 					if (dBPropAtt.MaxLength > 0 && dBPropAtt.MaxLength<int.MaxValue)
 						return string.Format("varbinary({0})", dBPropAtt.MaxLength.ToString());
 					else
-						return "varbinary(max)";
+						return "longblob";
 
 			}
 			if (propType.IsEnum)
@@ -653,19 +653,19 @@ namespace EllaTix {
 
 					if (foreignKey != null) {
 						string constraintName = string.Empty;
-						// Finds the first existing constraint that references the same table and
-						// column.
+						// Finds the existing constraint on this column that references the same table
+						// and column.
 						foreach (DataRow dr in ds.Tables[1].Rows) { //For Each Constraint
-							if (dr["Referenced_Table_Name"].ToStringSafe().ToLower() == foreignKey.ReferenceTableName.ToLower()
+							if (dr["Column_Name"].ToStringSafe().ToLower() == dbProp.ColumnName.ToLower()
+								&& dr["Referenced_Table_Name"].ToStringSafe().ToLower() == foreignKey.ReferenceTableName.ToLower()
 								&& dr["Referenced_Column_Name"].ToStringSafe().ToLower() == foreignKey.ReferenceColumnName.ToLower()) {
 								constraintName = dr["Constraint_Name"].ToStringSafe();
 								break;
 							}
 						}
-						string newConstraintName = string.Format("FK_{0}_{1}", dbClass.TableName, foreignKey.ReferenceTableName);
+						string newConstraintName = string.Format("FK_{0}_{1}_{2}", dbClass.TableName, foreignKey.ReferenceTableName, dbProp.ColumnName);
 						// A constraint is only rewritten when its name differs from
-						// FK_<table>_<referenced table>. Two foreign keys to the same table would
-						// therefore share one name.
+						// FK_<table>_<referenced table>_<column>.
 						if (constraintName.ToLower() != newConstraintName.ToLower()) {
 							stbForeign.AppendFormat("\r\n\tADD CONSTRAINT `{0}` FOREIGN KEY (`{2}`) REFERENCES `{1}` (`{3}`),",
 								newConstraintName, foreignKey.ReferenceTableName, dbProp.ColumnName, foreignKey.ReferenceColumnName);

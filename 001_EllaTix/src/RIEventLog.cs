@@ -8,11 +8,12 @@ namespace EllaTix {
 		/// </summary>
 		public static void WriteEntry(string message) {
 			if (!EventLog.SourceExists("EllaTixLogSource")) EventLog.CreateEventSource("EllaTixLogSource","EllaTixLog");
-			EventLog applicationLog = new EventLog();
-			applicationLog.Source = "EllaTixLogSource";
-			applicationLog.Log = "EllaTixLog";
-			
-			applicationLog.WriteEntry(message);
+			using (EventLog applicationLog = new EventLog()) {
+				applicationLog.Source = "EllaTixLogSource";
+				applicationLog.Log = "EllaTixLog";
+				
+				applicationLog.WriteEntry(message);
+			}
 		}
 	}
 }

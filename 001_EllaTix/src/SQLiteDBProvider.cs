@@ -187,13 +187,11 @@ namespace EllaTix
 					case "System.Int32":
 						return Int32.MinValue;
 					case "System.UInt32":
-						// Int32.MinValue is returned boxed as Int32, so the generic
-						// FromDBValue<uint> cast would throw here.
-						return Int32.MinValue;
+						return UInt32.MinValue;
 					case "System.Int64":
 						return Int64.MinValue;
 					case "System.UInt64":
-						return Int64.MinValue;
+						return UInt64.MinValue;
 					case "System.Double":
 						return Double.MinValue;
 					case "System.DateTime":
@@ -214,9 +212,11 @@ namespace EllaTix
 				case "System.String":
 					return value.ToStringSafe();
 				case "System.UInt32":
+					return Convert.ToUInt32(value);
 				case "System.Int32":
 					return value.ToInt();
 				case "System.UInt64":
+					return Convert.ToUInt64(value);
 				case "System.Int64":
 					return value.ToLong();
 				case "System.Double":
@@ -230,8 +230,9 @@ namespace EllaTix
 						return (value.ToDateTime().Subtract(new DateTime(1900, 1, 1)));
 					return TimeSpan.MinValue;
 				case "System.Boolean":
-				case "System.SByte":
 					return value.ToBool();
+				case "System.SByte":
+					return Convert.ToSByte(value);
 				case "System.Guid":
 					return value.ToGuid();
                     

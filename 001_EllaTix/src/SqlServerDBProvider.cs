@@ -62,13 +62,7 @@ namespace EllaTix
  
 					using (SqlDataAdapter da = new SqlDataAdapter((SqlCommand)cmd))
 					{
-						try
-						{
-							da.Fill(res);
-						}
-						catch (Exception)
-						{
-						}
+						da.Fill(res);
 					}
 				}
 			}
@@ -194,11 +188,11 @@ namespace EllaTix
 					case "System.Int32":
 						return int.MinValue;
 					case "System.UInt32":
-						return int.MinValue;
+						return uint.MinValue;
 					case "System.Int64":
 						return long.MinValue;
 					case "System.UInt64":
-						return long.MinValue;
+						return ulong.MinValue;
 					case "System.Guid":
 						return Guid.Empty;
 					case "System.Double":
@@ -220,9 +214,11 @@ namespace EllaTix
 				case "System.String":
 					return value.ToStringSafe();
 				case "System.UInt32":
+					return Convert.ToUInt32(value);
 				case "System.Int32":
 					return value.ToInt();
 				case "System.UInt64":
+					return Convert.ToUInt64(value);
 				case "System.Int64":
 					return value.ToLong();
 				case "System.Guid":
@@ -240,8 +236,9 @@ namespace EllaTix
 					else
 						return TimeSpan.MinValue;
 				case "System.Boolean":
-				case "System.SByte":
 					return value.ToBool();
+				case "System.SByte":
+					return Convert.ToSByte(value);
 			}
 
 			return value;
@@ -549,12 +546,12 @@ namespace EllaTix
 						sql.AppendFormat("\t[{0}] {1} {2}{3},\r\n", dbProp.ColumnName, 
 						                   DBTypeName(prop, dbProp, dbForKey), 
 						                   (dbProp.AllowNull ? "NULL" : "NOT NULL"),
-						                   (dbProp.DefaultValue != null ? " DEFAULT " + ToDBValue(dbProp.DefaultValue, dbProp) : ""));
+						                   (dbProp.DefaultValue != null ? string.Format(" CONSTRAINT df_{0}_{1} DEFAULT {2}", dbTable.TableName, dbProp.ColumnName, ToDBValue(dbProp.DefaultValue, dbProp)) : ""));
 					}
 
 					if (dbForKey != null)
 					{
-						foreignKeys.AppendFormat("\r\n\tCONSTRAINT [FK_{0}_{1}] FOREIGN KEY ([{2}]) REFERENCES [{1}] ([{3}]),",
+						foreignKeys.AppendFormat("\r\n\tCONSTRAINT [FK_{0}_{1}_{2}] FOREIGN KEY ([{2}]) REFERENCES [{1}] ([{3}]),",
 						                                  dbTable.TableName, dbForKey.ReferenceTableName, dbProp.ColumnName, dbForKey.ReferenceColumnName);
 					}
 				}
@@ -646,8 +643,8 @@ namespace EllaTix
 								{
 									validDefault = false;
 									// A DROP is only scripted when the column actually has a
-									// default. The drop assumes the constraint is named
-									// df_<table>_<column>, the same name the ADD below uses.
+									// default, named df_<table>_<column> by CreateTable, the ADD
+									// column path and the ADD below.
 									dropDefault = col["Column_Default"] != DBNull.Value;
 								}
 
@@ -687,7 +684,7 @@ namespace EllaTix
 							sql.AppendFormat("\t[{0}] {1} {2}{3}{4}\r\n", dbProp.ColumnName,
 							                 DBTypeName(prop, dbProp, dbForKey),
 							                 (dbProp.AllowNull || dbProp.DefaultValue == null ? "NULL" : "NOT NULL"),
-							                 (dbProp.DefaultValue != null ? " DEFAULT " + ToDBValue(dbProp.DefaultValue, dbProp) : ""),
+							                 (dbProp.DefaultValue != null ? string.Format(" CONSTRAINT df_{0}_{1} DEFAULT {2}", dbTable.TableName, dbProp.ColumnName, ToDBValue(dbProp.DefaultValue, dbProp)) : ""),
 							                 (dbProp.IsPrimaryKey ? " IDENTITY(1,1)" : "")
 							                );
 							sql.AppendLine("GO\r\n");
@@ -700,9 +697,10 @@ namespace EllaTix
 						string constraintName = string.Empty;
 						foreach(DataRow keyRow in currentSchema.Tables[1].Rows)
 						{
-							// An existing foreign key is matched only by the referenced table and
-							// column, not by the local column name.
-							if (keyRow["Referenced_Table_Name"].ToStringSafe().ToLower() == dbForKey.ReferenceTableName.ToLower()
+							// An existing foreign key is matched by the local column and the
+							// referenced table and column.
+							if (keyRow["Column_Name"].ToStringSafe().ToLower() == dbProp.ColumnName.ToLower()
+								&& keyRow["Referenced_Table_Name"].ToStringSafe().ToLower() == dbForKey.ReferenceTableName.ToLower()
 								&& keyRow["Referenced_Column_Name"].ToStringSafe().ToLower() == dbForKey.ReferenceColumnName.ToLower())
 							{
 								constraintName = keyRow["Constraint_Name"].ToStringSafe();
@@ -710,8 +708,8 @@ namespace EllaTix
 							}
 						}
 						
-						string newConstraintName = string.Format("FK_{0}_{1}",
-						                                  dbTable.TableName, dbForKey.ReferenceTableName);
+						string newConstraintName = string.Format("FK_{0}_{1}_{2}",
+						                                  dbTable.TableName, dbForKey.ReferenceTableName, dbProp.ColumnName);
 						//add the new constraint
 						if (constraintName.ToLower() != newConstraintName.ToLower())
 						{
