@@ -5,7 +5,7 @@
 # Usage: stubs/start-server.sh [gateway id]
 set -e
 cd "$(dirname "$0")/.."
-dotnet build -v q 002_SAPIServer -o out/server
+dotnet build -v q SAPI_Server -o out/server
 dotnet build -v q stubs -o out/stub
 gcc -shared -fPIC -o stubs/ptyshim.so stubs/ptyshim.c -ldl
 socat PTY,link=/dev/ttyUSB0,raw,echo=0 "EXEC:mono out/stub/GatewayStub.exe ${1:-305419896}" &
