@@ -55,10 +55,10 @@ namespace EllaTix
     {
         public DBMethodAttribute(string procedureName)
         {
-            ProdedureName = procedureName;
+            ProcedureName = procedureName;
         }
 
-        public string ProdedureName { get; set; }
+        public string ProcedureName { get; set; }
         public bool ForceRecompile { get; set; }
     }
 

@@ -19,7 +19,7 @@ namespace EllaTix
             {
                 DBMethodAttribute dbattr = this.GetAttribute<DBMethodAttribute>();
                 if (dbattr != null)
-                    return dbattr.ProdedureName;
+                    return dbattr.ProcedureName;
                 else
                     throw new MissingDataBaseAttribute("No Procedure Name Defined", this);
             }

@@ -43,7 +43,7 @@ namespace EllaTix
 
         public static ExceptionLog Log(Exception ex)
         {
-            // Save may throw UnableToLogExeption, so callers in catch blocks can still see an
+            // Save may throw UnableToLogException, so callers in catch blocks can still see an
             // exception.
             ExceptionLog el = new ExceptionLog(ex);
             el.Save();
@@ -137,9 +137,9 @@ namespace EllaTix
             }
             catch (Exception ex)
             {
-                // The caller gets UnableToLogExeption wrapping the event-log error, not the
+                // The caller gets UnableToLogException wrapping the event-log error, not the
                 // original database error.
-                throw new UnableToLogExeption(ex);
+                throw new UnableToLogException(ex);
             }
         }
         #endregion

@@ -17,9 +17,9 @@ namespace EllaTix
     /// <summary>
     /// Neither the database nor the event log took an ExceptionLog entry.
     /// </summary>
-    public class UnableToLogExeption : Exception
+    public class UnableToLogException : Exception
     {
-        public UnableToLogExeption(Exception innerException)
+        public UnableToLogException(Exception innerException)
             : base("Unable to log the exception", innerException)
         {
         }

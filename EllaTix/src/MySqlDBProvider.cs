@@ -405,7 +405,7 @@ namespace EllaTix {
                             WHERE ROUTINE_SCHEMA = ?RoutineCatalog 
                             AND ROUTINE_NAME = ?RoutineName;";
 			IDbCommand cmd = GetDBCommand(stbSql);
-			cmd.Parameters.Add(GetParameter("?RoutineName", dbMethodAtt.ProdedureName));
+			cmd.Parameters.Add(GetParameter("?RoutineName", dbMethodAtt.ProcedureName));
 			cmd.Parameters.Add(GetParameter("?RoutineCatalog", new MySqlConnection(ConnectionString).Database));
 			return ExecuteQuery(cmd);
 		}
@@ -551,9 +551,9 @@ namespace EllaTix {
 			// DELIMITER lines are client-script directives, so the output is meant for a script
 			// runner and not a single command.
 			stbProc.AppendLine("DELIMITER $$");
-			stbProc.AppendFormat("DROP PROCEDURE IF EXISTS `{0}`$$\r\n", dbAttMethod.ProdedureName);
+			stbProc.AppendFormat("DROP PROCEDURE IF EXISTS `{0}`$$\r\n", dbAttMethod.ProcedureName);
 			stbProc.AppendLine();
-			stbProc.AppendFormat("CREATE PROCEDURE `{0}`( ", dbAttMethod.ProdedureName);
+			stbProc.AppendFormat("CREATE PROCEDURE `{0}`( ", dbAttMethod.ProcedureName);
 
 			foreach (PropertyInfo prop in dBMethodType.GetProperties()) {
 				DBMethodParamAttribute dbProc = null;
@@ -564,7 +564,7 @@ namespace EllaTix {
 					if (string.IsNullOrEmpty(dbProc.ParameterTableType))
 						stbProc.AppendFormat("\r\n\tparam{0} {1},", dbProc.ParameterName, DBTypeName(dbProc.ParameterType, new DBPropAttribute(""), null));
 					else
-						return string.Format("-- {0} cannot be created with table parameters", dbAttMethod.ProdedureName);
+						return string.Format("-- {0} cannot be created with table parameters", dbAttMethod.ProcedureName);
 				}
 			}
 			// Removes the trailing comma, or the space after "(" when the procedure has no

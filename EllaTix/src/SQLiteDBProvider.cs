@@ -550,9 +550,9 @@ namespace EllaTix
 					body = item.Body;
 			}
 			if (string.IsNullOrEmpty(body))
-				return string.Format("-- No Body Found for {0} --", mtd.ProdedureName);
+				return string.Format("-- No Body Found for {0} --", mtd.ProcedureName);
 
-			return string.Format("-- Defined in Code {0} --", mtd.ProdedureName);
+			return string.Format("-- Defined in Code {0} --", mtd.ProcedureName);
 		}
 
 		public string AlterTable(Type dBClassType)

@@ -486,7 +486,7 @@ namespace EllaTix
               where o.name = @ProcedureName";
 
 			IDbCommand cmd = GetDBCommand(sql);
-			cmd.Parameters.Add(GetParameter("@ProcedureName", dbTable.ProdedureName));
+			cmd.Parameters.Add(GetParameter("@ProcedureName", dbTable.ProcedureName));
 
 			return ExecuteQuery(cmd);
 		}
@@ -823,8 +823,8 @@ namespace EllaTix
 			StringBuilder sql = new StringBuilder();
 			// The script only prints a message when the procedure is missing and does not create
 			// it.
-			sql.AppendFormat("IF NOT EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProdedureName);
-			sql.AppendFormat("\tPRINT 'Stored Procedure not found [dbo].[{0}]'\r\n", dbTable.ProdedureName);
+			sql.AppendFormat("IF NOT EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProcedureName);
+			sql.AppendFormat("\tPRINT 'Stored Procedure not found [dbo].[{0}]'\r\n", dbTable.ProcedureName);
 			sql.AppendLine();
 
 			return sql.ToString();
@@ -838,10 +838,10 @@ namespace EllaTix
 
 			string body = FindBody(dBMethodType);
 			if (string.IsNullOrEmpty(body))
-				return string.Format("-- No Body Found for {0} --", dbTable.ProdedureName);
+				return string.Format("-- No Body Found for {0} --", dbTable.ProcedureName);
 
 			StringBuilder sql = new StringBuilder();
-			sql.AppendFormat("ALTER PROCEDURE [dbo].[{0}] ", dbTable.ProdedureName);
+			sql.AppendFormat("ALTER PROCEDURE [dbo].[{0}] ", dbTable.ProcedureName);
 
 			foreach (PropertyInfo prop in dBMethodType.GetProperties())
 			{
@@ -926,16 +926,16 @@ namespace EllaTix
 
 			string body = FindBody(dBMethodType);
 			if (string.IsNullOrEmpty(body))
-				return string.Format("-- No Body Found for {0} --", dbTable.ProdedureName);
+				return string.Format("-- No Body Found for {0} --", dbTable.ProcedureName);
 			
 			// The procedure is dropped and recreated rather than altered, so the script works
 			// whether or not it already exists.
-			sql.AppendFormat("IF EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProdedureName);
-			sql.AppendFormat("\tDROP PROCEDURE dbo.[{0}]\r\n", dbTable.ProdedureName);
+			sql.AppendFormat("IF EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProcedureName);
+			sql.AppendFormat("\tDROP PROCEDURE dbo.[{0}]\r\n", dbTable.ProcedureName);
 			sql.AppendLine("GO");
 			sql.AppendLine();	
 			
-			sql.AppendFormat("CREATE PROCEDURE dbo.[{0}] ", dbTable.ProdedureName);
+			sql.AppendFormat("CREATE PROCEDURE dbo.[{0}] ", dbTable.ProcedureName);
 			
 			foreach (PropertyInfo prop in dBMethodType.GetProperties())
 			{
