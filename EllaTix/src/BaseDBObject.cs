@@ -158,9 +158,9 @@ namespace EllaTix
                 DBPropAttribute dbattr = null;
                 // Only the first DBPropAttribute on a property is used; properties without one are
                 // skipped.
-                var i = prop.GetCustomAttributes(typeof(DBPropAttribute), true);
-                if (i != null && i.Length > 0)
-                    dbattr = i[0] as DBPropAttribute;
+                var attrs = prop.GetCustomAttributes(typeof(DBPropAttribute), true);
+                if (attrs != null && attrs.Length > 0)
+                    dbattr = attrs[0] as DBPropAttribute;
 
                 if (dbattr != null)
                 {

@@ -402,11 +402,11 @@ namespace EllaTix {
 
 			string stbSql = @"SELECT  ROUTINE_NAME, ROUTINE_TYPE, ROUTINE_CATALOG, ROUTINE_DEFINITION, CREATED, LAST_ALTERED 
                             FROM Information_Schema.ROUTINES 
-                            WHERE ROUTINE_SCHEMA = ?RoutineCatalog 
+                            WHERE ROUTINE_SCHEMA = ?RoutineSchema 
                             AND ROUTINE_NAME = ?RoutineName;";
 			IDbCommand cmd = GetDBCommand(stbSql);
 			cmd.Parameters.Add(GetParameter("?RoutineName", dbMethodAtt.ProcedureName));
-			cmd.Parameters.Add(GetParameter("?RoutineCatalog", new MySqlConnection(ConnectionString).Database));
+			cmd.Parameters.Add(GetParameter("?RoutineSchema", new MySqlConnection(ConnectionString).Database));
 			return ExecuteQuery(cmd);
 		}
 

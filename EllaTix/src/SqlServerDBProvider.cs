@@ -46,7 +46,7 @@ namespace EllaTix
 		
 		#endregion
 		
-		#region Exectute
+		#region Execute
 		
 		public DataSet ExecuteQuery(IDbCommand cmd)
 		{
@@ -477,8 +477,8 @@ namespace EllaTix
 
 		protected DataSet CurrentProc(Type dBMethodType)
 		{
-			DBMethodAttribute dbTable = dBMethodType.GetAttribute<DBMethodAttribute>();
-			if (dbTable == null)
+			DBMethodAttribute dbMethod = dBMethodType.GetAttribute<DBMethodAttribute>();
+			if (dbMethod == null)
 				throw new MissingDataBaseAttribute("No Proc Name Defined", this);
 
 			string sql = 
@@ -486,7 +486,7 @@ namespace EllaTix
               where o.name = @ProcedureName";
 
 			IDbCommand cmd = GetDBCommand(sql);
-			cmd.Parameters.Add(GetParameter("@ProcedureName", dbTable.ProcedureName));
+			cmd.Parameters.Add(GetParameter("@ProcedureName", dbMethod.ProcedureName));
 
 			return ExecuteQuery(cmd);
 		}
@@ -812,8 +812,8 @@ namespace EllaTix
 
 		public string MissingStoredProcedure(Type dBMethodType)
 		{
-			DBMethodAttribute dbTable = dBMethodType.GetAttribute<DBMethodAttribute>();
-			if (dbTable == null)
+			DBMethodAttribute dbMethod = dBMethodType.GetAttribute<DBMethodAttribute>();
+			if (dbMethod == null)
 				return "";
 
 			string body = FindBody(dBMethodType);
@@ -823,8 +823,8 @@ namespace EllaTix
 			StringBuilder sql = new StringBuilder();
 			// The script only prints a message when the procedure is missing and does not create
 			// it.
-			sql.AppendFormat("IF NOT EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProcedureName);
-			sql.AppendFormat("\tPRINT 'Stored Procedure not found [dbo].[{0}]'\r\n", dbTable.ProcedureName);
+			sql.AppendFormat("IF NOT EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbMethod.ProcedureName);
+			sql.AppendFormat("\tPRINT 'Stored Procedure not found [dbo].[{0}]'\r\n", dbMethod.ProcedureName);
 			sql.AppendLine();
 
 			return sql.ToString();
@@ -832,44 +832,44 @@ namespace EllaTix
 
 		public string AlterStoredProcedure(Type dBMethodType)
 		{
-			DBMethodAttribute dbTable = dBMethodType.GetAttribute<DBMethodAttribute>();
-			if (dbTable == null)
+			DBMethodAttribute dbMethod = dBMethodType.GetAttribute<DBMethodAttribute>();
+			if (dbMethod == null)
 				return "";
 
 			string body = FindBody(dBMethodType);
 			if (string.IsNullOrEmpty(body))
-				return string.Format("-- No Body Found for {0} --", dbTable.ProcedureName);
+				return string.Format("-- No Body Found for {0} --", dbMethod.ProcedureName);
 
 			StringBuilder sql = new StringBuilder();
-			sql.AppendFormat("ALTER PROCEDURE [dbo].[{0}] ", dbTable.ProcedureName);
+			sql.AppendFormat("ALTER PROCEDURE [dbo].[{0}] ", dbMethod.ProcedureName);
 
 			foreach (PropertyInfo prop in dBMethodType.GetProperties())
 			{
-				DBMethodParamAttribute dbProp = null;
+				DBMethodParamAttribute methodProp = null;
 
 				object[] o = prop.GetCustomAttributes(typeof(DBMethodParamAttribute), true);
-				if (o != null && o.Length != 0) dbProp = o[0] as DBMethodParamAttribute;
+				if (o != null && o.Length != 0) methodProp = o[0] as DBMethodParamAttribute;
 
-				if (dbProp != null)
+				if (methodProp != null)
 				{
-					if (string.IsNullOrEmpty(dbProp.ParameterTableType))
+					if (string.IsNullOrEmpty(methodProp.ParameterTableType))
 					{
 						// A blank DBPropAttribute is passed so that the type and value use the
 						// default string length and no truncation.
-						if (dbProp.DefaultValue == null)
-							sql.AppendFormat("\r\n\t@{0} {1},", dbProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null));
+						if (methodProp.DefaultValue == null)
+							sql.AppendFormat("\r\n\t@{0} {1},", methodProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null));
 						else
 						{
 							// String defaults are quoted, and other defaults are written as their
 							// raw ToDBValue text.
-							if (dbProp.DefaultValue.GetType() == typeof(string))
-								sql.AppendFormat("\r\n\t@{0} {1} = '{2}',", dbProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null), ToDBValue(dbProp.DefaultValue, new DBPropAttribute("")));
+							if (methodProp.DefaultValue.GetType() == typeof(string))
+								sql.AppendFormat("\r\n\t@{0} {1} = '{2}',", methodProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null), ToDBValue(methodProp.DefaultValue, new DBPropAttribute("")));
 							else
-								sql.AppendFormat("\r\n\t@{0} {1} = {2},", dbProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null), ToDBValue(dbProp.DefaultValue, new DBPropAttribute("")));
+								sql.AppendFormat("\r\n\t@{0} {1} = {2},", methodProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null), ToDBValue(methodProp.DefaultValue, new DBPropAttribute("")));
 						}
 					}
 					else
-						sql.AppendFormat("\r\n\t@{0} AS {1} READONLY,", dbProp.ParameterName, dbProp.ParameterTableType);
+						sql.AppendFormat("\r\n\t@{0} AS {1} READONLY,", methodProp.ParameterName, methodProp.ParameterTableType);
 				}
 			}
 
@@ -880,7 +880,7 @@ namespace EllaTix
 			// next line, so the text matches what the server stores.
 			sql = sql.Replace("] \r\n", "]\r\n");
 
-			if (dbTable.ForceRecompile) sql.AppendLine("\r\nWITH RECOMPILE");
+			if (dbMethod.ForceRecompile) sql.AppendLine("\r\nWITH RECOMPILE");
 			sql.AppendLine("\r\nAS");
 			sql.AppendFormat("{0}", body);
 
@@ -920,36 +920,36 @@ namespace EllaTix
 		{
 			StringBuilder sql = new StringBuilder();
 
-			DBMethodAttribute dbTable = dBMethodType.GetAttribute<DBMethodAttribute>();
-			if (dbTable == null)
+			DBMethodAttribute dbMethod = dBMethodType.GetAttribute<DBMethodAttribute>();
+			if (dbMethod == null)
 				return "";
 
 			string body = FindBody(dBMethodType);
 			if (string.IsNullOrEmpty(body))
-				return string.Format("-- No Body Found for {0} --", dbTable.ProcedureName);
+				return string.Format("-- No Body Found for {0} --", dbMethod.ProcedureName);
 			
 			// The procedure is dropped and recreated rather than altered, so the script works
 			// whether or not it already exists.
-			sql.AppendFormat("IF EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbTable.ProcedureName);
-			sql.AppendFormat("\tDROP PROCEDURE dbo.[{0}]\r\n", dbTable.ProcedureName);
+			sql.AppendFormat("IF EXISTS(SELECT * FROM dbo.sysobjects WHERE id = object_id(N'[{0}]') and OBJECTPROPERTY(id, N'IsProcedure') = 1)\r\n", dbMethod.ProcedureName);
+			sql.AppendFormat("\tDROP PROCEDURE dbo.[{0}]\r\n", dbMethod.ProcedureName);
 			sql.AppendLine("GO");
 			sql.AppendLine();	
 			
-			sql.AppendFormat("CREATE PROCEDURE dbo.[{0}] ", dbTable.ProcedureName);
+			sql.AppendFormat("CREATE PROCEDURE dbo.[{0}] ", dbMethod.ProcedureName);
 			
 			foreach (PropertyInfo prop in dBMethodType.GetProperties())
 			{
-				DBMethodParamAttribute dbProp = null;
+				DBMethodParamAttribute methodProp = null;
 
 				object[] o = prop.GetCustomAttributes(typeof(DBMethodParamAttribute), true);
-				if (o != null && o.Length != 0) dbProp = o[0] as DBMethodParamAttribute;
+				if (o != null && o.Length != 0) methodProp = o[0] as DBMethodParamAttribute;
 
-				if (dbProp != null)
+				if (methodProp != null)
 				{
-					if (string.IsNullOrEmpty(dbProp.ParameterTableType))
-						sql.AppendFormat("\r\n\t@{0} {1},", dbProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null));
+					if (string.IsNullOrEmpty(methodProp.ParameterTableType))
+						sql.AppendFormat("\r\n\t@{0} {1},", methodProp.ParameterName, DBTypeName(prop, new DBPropAttribute(""), null));
 					else
-						sql.AppendFormat("\r\n\t@{0} AS {1} READONLY,", dbProp.ParameterName, dbProp.ParameterTableType);
+						sql.AppendFormat("\r\n\t@{0} AS {1} READONLY,", methodProp.ParameterName, methodProp.ParameterTableType);
 				}
 			}
 			
@@ -957,7 +957,7 @@ namespace EllaTix
 			sql.Remove(sql.Length - 1, 1);
 			sql = sql.Replace("] \r\n", "]\r\n");
 			
-			if (dbTable.ForceRecompile) sql.AppendLine("\r\nWITH RECOMPILE");
+			if (dbMethod.ForceRecompile) sql.AppendLine("\r\nWITH RECOMPILE");
 			sql.AppendLine("\r\nAS");
 			sql.AppendFormat("{0}\r\n", body);
 			sql.AppendLine("\r\nGO");

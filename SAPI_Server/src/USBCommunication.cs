@@ -183,17 +183,17 @@ namespace SAPI_Server
                         int ExpectedByteCount = 4;
                         // A single frame must fit in 62 bytes, so a length byte above 59 cannot be
                         // read whole.
-                        Byte[] buffer6 = new byte[62];   
+                        Byte[] buffer = new byte[62];   
 
                         int currentIndex = 0;
                         // The first read asks for 4 bytes, but once at least 3 bytes are in, the
                         // length byte at index 1 resets the count. A frame is delimiter, length,
-                        // then buffer6[1] bytes of options and data, then the checksum: buffer6[1]
-                        // + 3 bytes in all. If buffer6[1] is 9, the frame is 12 bytes; with 4
+                        // then buffer[1] bytes of options and data, then the checksum: buffer[1]
+                        // + 3 bytes in all. If buffer[1] is 9, the frame is 12 bytes; with 4
                         // already read, 8 more are expected.
                         while (ExpectedByteCount > 0)
                         {
-                            int bytesReceived = port.Read(buffer6, currentIndex, ExpectedByteCount);
+                            int bytesReceived = port.Read(buffer, currentIndex, ExpectedByteCount);
                             currentIndex += bytesReceived;
 
                             ExpectedByteCount -= bytesReceived;
@@ -202,14 +202,14 @@ namespace SAPI_Server
                             // recomputed count instead of re-deriving it.
                             if (currentIndex > 2 && !checked_length)
                             {
-                                Byte ReceivedByteCount = buffer6[1];
+                                Byte ReceivedByteCount = buffer[1];
 
                                 checked_length = true;
                                 ExpectedByteCount = ReceivedByteCount + 4 - currentIndex - 1;
                             }
                         }
                         byte[] bytes = new byte[currentIndex];
-                        Array.Copy(buffer6, 0, bytes, 0, currentIndex);
+                        Array.Copy(buffer, 0, bytes, 0, currentIndex);
 
                         return bytes;
                     }
