@@ -95,7 +95,7 @@ namespace EllaTix {
 			if (obj == null) return DBNull.Value;
 			switch (obj.GetType().ToString()) {
 				case "System.String":
-					if (((String)obj).ToStringSafe() == String.Empty)
+					if (obj.ToStringSafe() == String.Empty)
 						return DBNull.Value;
 					else {
 						// Silently truncates text to the column length. With MaxLength 10,
@@ -105,23 +105,23 @@ namespace EllaTix {
 						break;
 					}
 				case "System.Int32":
-					if (((Int32)obj).ToInt() == Int32.MinValue)
+					if (obj.ToInt() == Int32.MinValue)
 						return DBNull.Value;
 					break;
 				case "System.Int64":
-					if (((Int64)obj).ToLong() == Int64.MinValue)
+					if (obj.ToLong() == Int64.MinValue)
 						return DBNull.Value;
 					break;
 				case "System.Double":
-					if (((Double)obj).ToDouble() == Double.MinValue)
+					if (obj.ToDouble() == Double.MinValue)
 						return DBNull.Value;
 					break;
 				case "System.Decimal":
-					if (((Decimal)obj).ToDecimal() == Decimal.MinValue)
+					if (obj.ToDecimal() == Decimal.MinValue)
 						return DBNull.Value;
 					break;
 				case "System.DateTime":
-					if (((DateTime)obj).ToDateTime() == DateTime.MinValue)
+					if (obj.ToDateTime() == DateTime.MinValue)
 						return DBNull.Value;
 					break;
 				case "System.TimeSpan":

@@ -125,7 +125,7 @@ namespace EllaTix
 				case "System.String":
 					// An empty string is stored as NULL, and FromDBValue turns NULL back into
 					// string.Empty, so both directions agree.
-					if (((string)obj).ToStringSafe() == string.Empty)
+					if (obj.ToStringSafe() == string.Empty)
 						return DBNull.Value;
 					// Strings longer than MaxLength are cut to fit the column, e.g. 60 characters
 					// with MaxLength 50 keeps the first 50.

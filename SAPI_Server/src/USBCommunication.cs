@@ -75,7 +75,6 @@ namespace SAPI_Server
 
         private static bool Connect()
         {
-            bool success = false;
             if (port == null || !port.IsOpen)
             {
                 String[] Comports = SerialPort.GetPortNames();
@@ -93,7 +92,7 @@ namespace SAPI_Server
                 if (port != null && port.IsOpen)
                    ClosePort();
             }
-            return success;
+            return false;
         }
 
         private static bool TryOpenPort(String portName)
