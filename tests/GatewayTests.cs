@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The gateway jobs, against the gateway stand-in (stubs/) served on /dev/ttyUSB0 by socat.
+    /// The gateway commands, against the gateway stand-in (stubs/) served on /dev/ttyUSB0 by socat.
     /// </summary>
     public class GatewayTests : IDisposable
     {

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The table and method jobs, run through Database on each real database.</summary>
-    public abstract class ProviderJobTests
+    /// <summary>The table and method operations, run through Database on each real database.</summary>
+    public abstract class ProviderTests
     {
         protected virtual void CreateTables()
         {
@@ -131,9 +131,9 @@ namespace Tests
         }
     }
 
-    public class SQLiteJobTests : ProviderJobTests
+    public class SQLiteTests : ProviderTests
     {
-        public SQLiteJobTests()
+        public SQLiteTests()
         {
             Scripts.UseNewSQLiteFile();
         }
@@ -189,9 +189,9 @@ namespace Tests
         }
     }
 
-    public class MariaDBJobTests : ProviderJobTests
+    public class MariaDBTests : ProviderTests
     {
-        public MariaDBJobTests()
+        public MariaDBTests()
         {
             Database.Provider = new MySqlDBProvider();
         }
